@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace SaveToJaldaLin
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace SaveToJaldaLin.Configuration.PersistenceElements;
+
+/// <summary>
+/// Older folder target kinds; None is the default when unset.
+/// </summary>
+public enum LegacyUploadFolderTargetType
+{
+	None,
+	BatchProcessor,
+	ScanProcessor,
+	UploadQueue,
+	DropBox
+}

@@ -1,0 +1,46 @@
+using System;
+using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
+using System.Security;
+using JaldaLin.Validations;
+
+namespace SaveToJaldaLin.Validations
+{
+    /// <summary>
+    /// Plain Attribute, not ValidationAttribute, so Validator ignores it; only ValidationViewModel
+    /// reads it. Validation of the property applies only while the named property equals the given
+    /// value.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = true)]
+    public class ConditionalValidationAttribute : Attribute
+    {
+        private readonly object _propValue;
+
+        public ConditionalValidationAttribute(string propName, object propValue)
+        {
+            Requires.NotNullOrWhiteSpace(propName, nameof(propName));
+
+            _propValue = propValue;
+            ConditionalPropertyName = propName;
+        }
+
+        public string ConditionalPropertyName { get; }
+
+        public ValidationResult IsValid(object value, ValidationContext validationContext)
+        {
+            var conditionalPropInfo = TypeDescriptor.GetProperties(validationContext.ObjectType).OfType<PropertyDescriptor>()
+                .Single(typePropInfo => typePropInfo.Name == ConditionalPropertyName);
+
+            var conditionalPropValue = conditionalPropInfo.GetValue(validationContext.ObjectInstance);
+
+            // propValue must not be null, or this Equals call throws.
+            if (!_propValue.Equals(conditionalPropValue))
+            {
+                return new SupressValidationResult();
+            }
+
+            return ValidationResult.Success;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+namespace SaveToJaldaLin.Headless.Setup.Configuration
+{
+    using System.Xml.Serialization;
+    using JaldaLin.Platform.Application;
+
+    /// <summary>
+    /// General application configuration.
+    /// </summary>
+    public class GeneralAppConfiguration
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="GeneralAppConfiguration"/> class.
+        /// </summary>
+        public GeneralAppConfiguration()
+        {
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+
+namespace SaveToJaldaLin.Headless.Setup.Views.UploadConfigurationTab
+{
+    /// <summary>
+    /// Interaction logic for SiteConfigurationSelectorView.xaml
+    /// </summary>
+    public partial class SiteConfigurationSelectorView : UserControl
+    {
+        public SiteConfigurationSelectorView()
+        {
+            // InitializeComponent assigns the Problem field, which stays null until this call
+            // returns.
+            this.InitializeComponent();
+        }
+    }
+}
