@@ -1,4 +1,3 @@
-using JaldaLin.Client.Contracts.Public.Folder;
 using Newtonsoft.Json;
 using SaveToJaldaLin.Configuration.PersistenceElements;
 using System;

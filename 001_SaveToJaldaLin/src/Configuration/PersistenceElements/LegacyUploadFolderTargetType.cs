@@ -9,5 +9,11 @@ public enum LegacyUploadFolderTargetType
 	BatchProcessor,
 	ScanProcessor,
 	UploadQueue,
-	DropBox
+	DropBox,
+	Undefined = None,
+	Storage = 5,
+	Archive,
+	Deliver,
+	DeprecatedOriginal,
+	DeprecatedSecondary
 }

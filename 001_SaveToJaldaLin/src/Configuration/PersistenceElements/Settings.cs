@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-using SaveToJaldaLin.Configuration.JsonUtilities;
+using static SaveToJaldaLin.Configuration.JsonUtilities;
 
 namespace SaveToJaldaLin.Configuration.PersistenceElements;
 
