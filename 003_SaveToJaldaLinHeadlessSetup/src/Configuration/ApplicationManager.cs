@@ -6,6 +6,7 @@ namespace SaveToJaldaLin.Headless.Setup.Configuration
 
     using Microsoft.Extensions.Logging;
 
+    using SaveToJaldaLin.Commands;
     using SaveToJaldaLin.Configuration;
     using SaveToJaldaLin.Controllers;
     using SaveToJaldaLin.Headless.Setup.Controllers;

@@ -1,7 +1,6 @@
 namespace SaveToJaldaLin.Headless.Setup.Configuration
 {
     using System.Xml.Serialization;
-    using JaldaLin.Platform.Application;
 
     /// <summary>
     /// General application configuration.

@@ -72,7 +72,7 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
 
             // With no service installed the dirty state is kept, so the loaded values can be
             // applied as they are.
-            if (_serviceManagementController.ServiceManagementViewModel.State != ServiceManagementState.ServiceNotInstalled)
+            if (_serviceManagementController.ServiceManagementViewModel.State != ServiceState.NotInstalled)
                 this.ServiceConfigurationViewModel.ResetDirtyStatus();
         }
 

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using SaveToJaldaLin.Commands;
-using SaveToJaldaLin.Common;
 using SaveToJaldaLin.Configuration.PersistenceElements;
 using SaveToJaldaLin.Exceptions;
 using SaveToJaldaLin.Headless.Setup.ExternalValidators;

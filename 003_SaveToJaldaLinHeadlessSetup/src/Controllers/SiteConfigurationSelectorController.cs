@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using JaldaLin.Validations;
 using Microsoft.Extensions.Logging;
 using SaveToJaldaLin.Commands;
-using SaveToJaldaLin.Headless.Setup.ApplicationServices;
 using SaveToJaldaLin.Headless.Setup.ViewModels;
 
 namespace SaveToJaldaLin.Headless.Setup.Controllers

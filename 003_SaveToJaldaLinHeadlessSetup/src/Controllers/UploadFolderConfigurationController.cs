@@ -7,7 +7,6 @@ using JaldaLin.Validations;
 using Microsoft.Extensions.Logging;
 using SaveToJaldaLin.Commands;
 using SaveToJaldaLin.Configuration.PersistenceElements;
-using SaveToJaldaLin.Headless.Setup.ApplicationServices;
 using SaveToJaldaLin.Headless.Setup.ViewModels;
 
 namespace SaveToJaldaLin.Headless.Setup.Controllers

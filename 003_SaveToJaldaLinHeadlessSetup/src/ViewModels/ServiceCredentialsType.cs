@@ -1,6 +1,5 @@
 namespace SaveToJaldaLin.Headless.Setup.ViewModels
 {
-    using JaldaLin.Platform.Application;
 
     /// <summary>
     /// Windows Service credential types enumeration

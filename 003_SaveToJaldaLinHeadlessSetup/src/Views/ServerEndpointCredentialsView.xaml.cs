@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using SaveToJaldaLin.Headless.Setup.ViewModels;
 
 namespace SaveToJaldaLin.Headless.Setup.Views
 {
@@ -12,6 +14,13 @@ namespace SaveToJaldaLin.Headless.Setup.Views
             // InitializeComponent creates the resolver resource, so nothing can read it before
             // this.
             InitializeComponent();
+        }
+
+        private void SecretBox_OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            // The secret reaches the view model only as a SecureString.
+            if (((PasswordBox)sender).DataContext is ServerEndpointCredentialsViewModel credentials)
+                credentials.Secret = ((PasswordBox)sender).SecurePassword;
         }
     }
 }

@@ -26,6 +26,21 @@ public static class OperationResultExtensions
         return "errorneous operation result: " + string.Join(";", operationResult.Errors.Select(ToLogMessage));
     }
 
+    /// <summary>
+    /// The errors' messages, with the rules a validation error names, one error a line.
+    /// </summary>
+    public static string ToUserMessage(this OperationResult operationResult)
+    {
+        if (operationResult == null)
+        {
+            return "The site gave an invalid answer";
+        }
+
+        return string.Join(Environment.NewLine, operationResult.Errors.Select(error => error is ValidationError validationError && validationError.ValidationRules.Any()
+            ? error.Message + ": " + string.Join(", ", validationError.ValidationRules.Select(validationRule => validationRule.Message))
+            : error.Message));
+    }
+
     public static string ToLogMessage(this Error error)
     {
         var rrr = string.Format("{0}:{1} - {2}", error.GetType(), error.Message, error.Details);

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using SaveToJaldaLin.Headless.Setup.ViewModels;
 
 namespace SaveToJaldaLin.Headless.Setup.Views.ServiceManagementTab
 {
@@ -11,6 +13,13 @@ namespace SaveToJaldaLin.Headless.Setup.Views.ServiceManagementTab
         {
             // InitializeComponent loads the XAML layout; without it the control has no content.
             InitializeComponent();
+        }
+
+        private void PasswordBox_OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            // The password reaches the view model only as a SecureString.
+            if (((PasswordBox)sender).DataContext is ServiceCredentials serviceCredentials)
+                serviceCredentials.Password = ((PasswordBox)sender).SecurePassword;
         }
     }
 }
