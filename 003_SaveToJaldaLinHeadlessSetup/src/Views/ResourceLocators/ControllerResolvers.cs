@@ -22,11 +22,14 @@ namespace SaveToJaldaLin.Headless.Setup.Views.ResourceLocators
     {
     }
 
-    public class UploadFolderSelectorControllerResolver : ResourceResolverControl<UploadFolderSelectorController>
+    /// <summary>
+    /// Hands its controller the site selected in the site list, when resolved and whenever the selection changes.
+    /// </summary>
+    public abstract class CurrentSiteResolverControl<T> : ResourceResolverControl<T> where T : class
     {
         public static readonly DependencyProperty CurrentSiteProperty = DependencyProperty.Register(
-            nameof(CurrentSite), typeof(SiteConfigurationSelectionViewModel), typeof(UploadFolderSelectorControllerResolver),
-            new PropertyMetadata((d, e) => ((UploadFolderSelectorControllerResolver)d).OnResourceResolved()));
+            nameof(CurrentSite), typeof(SiteConfigurationSelectionViewModel), typeof(CurrentSiteResolverControl<T>),
+            new PropertyMetadata((d, e) => ((CurrentSiteResolverControl<T>)d).OnResourceResolved()));
 
         public SiteConfigurationSelectionViewModel CurrentSite
         {
@@ -34,30 +37,25 @@ namespace SaveToJaldaLin.Headless.Setup.Views.ResourceLocators
             set => SetValue(CurrentSiteProperty, value);
         }
 
+        protected abstract void PassCurrentSite(T controller, SiteConfigurationSelectionViewModel currentSite);
+
         protected override void OnResourceResolved()
         {
             if (ResolvedInstance != null)
-                ResolvedInstance.CurrentSite = CurrentSite;
+                PassCurrentSite(ResolvedInstance, CurrentSite);
         }
     }
 
-    public class ServerEndpointCredentialsControllerResolver : ResourceResolverControl<ServerEndpointCredentialsController>
+    public class UploadFolderSelectorControllerResolver : CurrentSiteResolverControl<UploadFolderSelectorController>
     {
-        public static readonly DependencyProperty CurrentSiteProperty = DependencyProperty.Register(
-            nameof(CurrentSite), typeof(SiteConfigurationSelectionViewModel), typeof(ServerEndpointCredentialsControllerResolver),
-            new PropertyMetadata((d, e) => ((ServerEndpointCredentialsControllerResolver)d).OnResourceResolved()));
+        protected override void PassCurrentSite(UploadFolderSelectorController controller, SiteConfigurationSelectionViewModel currentSite) =>
+            controller.CurrentSite = currentSite;
+    }
 
-        public SiteConfigurationSelectionViewModel CurrentSite
-        {
-            get => (SiteConfigurationSelectionViewModel)GetValue(CurrentSiteProperty);
-            set => SetValue(CurrentSiteProperty, value);
-        }
-
-        protected override void OnResourceResolved()
-        {
-            if (ResolvedInstance != null)
-                ResolvedInstance.CurrentSite = CurrentSite;
-        }
+    public class ServerEndpointCredentialsControllerResolver : CurrentSiteResolverControl<ServerEndpointCredentialsController>
+    {
+        protected override void PassCurrentSite(ServerEndpointCredentialsController controller, SiteConfigurationSelectionViewModel currentSite) =>
+            controller.CurrentSite = currentSite;
     }
 
     /// <summary>
