@@ -65,7 +65,9 @@ namespace JaldaLin.IO
         /// <summary>
         /// Hands each file of the folder to the callback, callbacks running side by side. With continuous
         /// monitoring the folder is looked at again until the token fires, and a file is not handed again
-        /// while its callback still runs.
+        /// while its callback still runs. Once the token fires or a callback fails, no file is handed any
+        /// more, and the callbacks already running are waited for before the failure or the cancellation is
+        /// passed on.
         /// </summary>
         public static async Task GetFilesAsync(FileSearchOptions options)
         {
@@ -73,36 +75,41 @@ namespace JaldaLin.IO
             var runningCallbacks = new ConcurrentDictionary<string, Task>(StringComparer.OrdinalIgnoreCase);
             var failures = new ConcurrentQueue<Exception>();
 
-            while (true)
+            while (!cancellationToken.IsCancellationRequested && failures.IsEmpty)
             {
-                cancellationToken.ThrowIfCancellationRequested();
-
-                if (!failures.IsEmpty)
-                    throw new AggregateException(failures);
-
                 foreach (var filePath in Directory.GetFiles(options.Folder))
                 {
                     if (runningCallbacks.ContainsKey(filePath) || (options.OnlyAccessibleFiles && !IsAccessible(filePath)))
                         continue;
 
-                    runningCallbacks[filePath] = RunCallbackAsync(options, filePath, runningCallbacks, failures);
+                    // Entered before it starts, so that it can't finish and remove itself before it is entered.
+                    var callback = new Task<Task>(() => RunCallbackAsync(options, filePath, runningCallbacks, failures));
+                    runningCallbacks[filePath] = callback.Unwrap();
+                    callback.Start(TaskScheduler.Default);
                 }
 
                 if (!options.ContinuousMonitoring)
                     break;
 
-                await Task.Delay(MonitoringInterval, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await Task.Delay(MonitoringInterval, cancellationToken).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                }
             }
 
             await Task.WhenAll(runningCallbacks.Values.ToArray()).ConfigureAwait(false);
 
             if (!failures.IsEmpty)
                 throw new AggregateException(failures);
+
+            cancellationToken.ThrowIfCancellationRequested();
         }
 
         private static async Task RunCallbackAsync(FileSearchOptions options, string filePath, ConcurrentDictionary<string, Task> runningCallbacks, ConcurrentQueue<Exception> failures)
         {
-            await Task.Yield();
             try
             {
                 await options.Callback(filePath, options.CancellationToken).ConfigureAwait(false);
