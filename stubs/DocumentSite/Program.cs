@@ -55,13 +55,23 @@ namespace DocumentSite
                 try
                 {
                     var (status, answer) = Answer(settings, storeFolder, context.Request);
+                    // The whole request is read before anything is answered, so that a refusal reaches the client.
+                    context.Request.InputStream.CopyTo(Stream.Null);
                     Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} -> {status}");
                     Send(context.Response, status, answer);
                 }
                 catch (Exception ex)
                 {
                     Console.Error.WriteLine(ex);
-                    Send(context.Response, 500, Failure(ex.Message));
+                    try
+                    {
+                        Send(context.Response, 500, Failure(ex.Message));
+                    }
+                    catch (Exception)
+                    {
+                        // The client is gone.
+                        context.Response.Abort();
+                    }
                 }
             }
         }
@@ -95,7 +105,7 @@ namespace DocumentSite
                         return (400, Rejection($"The document state '{document.DocumentStateId}' is unknown or not permitted"));
 
                     var fileName = Path.GetFileName(request.QueryString["fileName"] ?? "document");
-                    var stored = Store(Path.Combine(storeFolder, documentState.DocumentStateId), fileName, request.InputStream);
+                    var stored = Store(Path.Combine(storeFolder, documentState.DocumentStateId), fileName, request);
                     Console.WriteLine($"Stored '{stored}' as {documentState.Name}");
                     return (200, Success(null));
 
@@ -109,15 +119,31 @@ namespace DocumentSite
             return settings.DocumentStates.Where(state => account.StoreDocumentStateIds.Contains(state.DocumentStateId));
         }
 
-        private static string Store(string folder, string fileName, Stream content)
+        /// <summary>
+        /// Keeps the document only when everything that the request declared has arrived.
+        /// </summary>
+        private static string Store(string folder, string fileName, HttpListenerRequest request)
         {
             Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, fileName);
             for (var attempt = 1; File.Exists(path); attempt++)
                 path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(fileName)} ({attempt}){Path.GetExtension(fileName)}");
 
-            using (var file = File.Create(path))
-                content.CopyTo(file);
+            try
+            {
+                using (var file = File.Create(path))
+                {
+                    request.InputStream.CopyTo(file);
+                    if (file.Length != request.ContentLength64)
+                        throw new IOException($"The request was cut off: {file.Length} of {request.ContentLength64} bytes arrived");
+                }
+            }
+            catch (Exception)
+            {
+                File.Delete(path);
+                throw;
+            }
+
             return path;
         }
 
