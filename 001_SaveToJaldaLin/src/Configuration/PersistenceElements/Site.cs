@@ -19,5 +19,5 @@ public class Site
     /// Accepts a single folder object or an array.
     /// </summary>
     [JsonConverter(typeof(JsonUtilities.SingleValueArrayConverter<Folder>))]
-    public List<Folder>? UploadFolders { get; set; }
+    public List<Folder>? UploadFolders { get; set; } = new List<Folder>();
 }
