@@ -12,11 +12,13 @@ public class ServiceJobTests
         using var harness = new ServiceHarness();
         string first = harness.Folder("in1"), second = harness.Folder("in2"), backup = harness.Folder("backup");
         harness.StartSite();
+        // Beside it, a site as the setup saves it before any folder is added.
+        var siteWithoutFolders = new Site { Name = "No folder yet", ClientId = $"localhost:{harness.Port}", UserName = "user", Token = "token-1", EncryptedSecret = ServiceHarness.ProtectSecret("secret-1") };
         harness.WriteSettings(new object[]
         {
             new { SourceFolder = first, BackupFolder = backup, DocumentStateId = "invoices" },
             new { SourceFolder = second, DocumentStateId = "contracts" }
-        });
+        }, "token-1", "secret-1", siteWithoutFolders);
         File.WriteAllText(Path.Combine(first, "a.txt"), "alpha");
         File.WriteAllText(Path.Combine(first, "b.txt"), "bravo");
         File.WriteAllText(Path.Combine(second, "c.txt"), "charlie");
@@ -33,20 +35,38 @@ public class ServiceJobTests
     }
 
     [Fact]
+    public void An_upload_that_outlasts_the_configuration_refresh_is_finished_and_stored_once()
+    {
+        using var harness = new ServiceHarness();
+        string source = harness.Folder("in"), backup = harness.Folder("backup");
+        harness.StartSite(ServiceHarness.SiteConfiguration(refreshIntervalMilliseconds: 50));
+        harness.WriteSettings(new[] { new { SourceFolder = source, BackupFolder = backup, DocumentStateId = "invoices" } });
+        var content = RandomContent(64);
+        File.WriteAllBytes(Path.Combine(source, "big.bin"), content);
+
+        harness.StartService();
+
+        ServiceHarness.WaitFor(() => File.Exists(Path.Combine(backup, "big.bin")), "the file to be backed up");
+        Assert.Equal(new[] { "big.bin" }, Directory.GetFiles(Path.Combine(harness.Received, "invoices")).Select(Path.GetFileName));
+        Assert.Equal(content, File.ReadAllBytes(Path.Combine(harness.Received, "invoices", "big.bin")));
+    }
+
+    [Fact]
     public void Rejection_moves_the_file_to_the_rejected_folder_without_retrying()
     {
         using var harness = new ServiceHarness();
         string source = harness.Folder("in"), rejected = harness.Folder("rejected");
         harness.StartSite();
         harness.WriteSettings(new[] { new { SourceFolder = source, RejectedFolder = rejected, DocumentStateId = "payroll" } });
-        File.WriteAllText(Path.Combine(source, "pay.txt"), "salary");
+        var content = RandomContent(8);
+        File.WriteAllBytes(Path.Combine(source, "pay.bin"), content);
 
         harness.StartService();
 
-        ServiceHarness.WaitFor(() => File.Exists(Path.Combine(rejected, "pay.txt")), "the file to be rejected");
+        ServiceHarness.WaitFor(() => File.Exists(Path.Combine(rejected, "pay.bin")), "the file to be rejected");
         Thread.Sleep(2000);
         Assert.Empty(Directory.GetFiles(source));
-        Assert.Equal("salary", File.ReadAllText(Path.Combine(rejected, "pay.txt")));
+        Assert.Equal(content, File.ReadAllBytes(Path.Combine(rejected, "pay.bin")));
         Assert.Single(harness.SiteText.Split('\n'), line => line.Contains("POST /api/DocumentFile -> 400"));
     }
 
@@ -158,5 +178,12 @@ public class ServiceJobTests
         Assert.Contains("The token or the secret is not valid", harness.Log);
         Assert.True(File.Exists(Path.Combine(source, "kept.txt")));
         Assert.False(Directory.Exists(Path.Combine(harness.Received, "invoices")));
+    }
+
+    private static byte[] RandomContent(int megabytes)
+    {
+        var content = new byte[megabytes * 1024 * 1024];
+        new Random(megabytes).NextBytes(content);
+        return content;
     }
 }
