@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using JaldaLin.Application.WebApi;
 using JaldaLin.Exceptions;
 using JaldaLin.Multithreading;
+using JaldaLin.Services;
 using JaldaLin.Services.Contracts.Configuration;
 using JaldaLin.Services.Contracts.DocumentStates;
 using JaldaLin.Services.Contracts.Security;
