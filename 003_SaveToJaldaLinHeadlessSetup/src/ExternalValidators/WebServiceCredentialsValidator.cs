@@ -19,6 +19,7 @@ using Microsoft.Extensions.Logging;
 using SaveToJaldaLin.Commands;
 using SaveToJaldaLin.Configuration;
 using SaveToJaldaLin.Exceptions;
+using SaveToJaldaLin.Extensions;
 using SaveToJaldaLin.Uploader.Extensions;
 using SaveToJaldaLin.Headless.Setup.ViewModels;
 using SaveToJaldaLin.Uploader.Configuration;

@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Security;
 
+using SaveToJaldaLin.Extensions;
 using JaldaLin.Extensions;
 using SaveToJaldaLin.Validations;
 using SaveToJaldaLin.ViewModels;
