@@ -48,7 +48,7 @@ public class ServiceJobTests
 
         ServiceHarness.WaitFor(() => File.Exists(Path.Combine(backup, "big.bin")), "the file to be backed up");
         Assert.Equal(new[] { "big.bin" }, Directory.GetFiles(Path.Combine(harness.Received, "invoices")).Select(Path.GetFileName));
-        Assert.Equal(content, File.ReadAllBytes(Path.Combine(harness.Received, "invoices", "big.bin")));
+        Assert.True(content.SequenceEqual(File.ReadAllBytes(Path.Combine(harness.Received, "invoices", "big.bin"))));
     }
 
     [Fact]
@@ -66,7 +66,7 @@ public class ServiceJobTests
         ServiceHarness.WaitFor(() => File.Exists(Path.Combine(rejected, "pay.bin")), "the file to be rejected");
         Thread.Sleep(2000);
         Assert.Empty(Directory.GetFiles(source));
-        Assert.Equal(content, File.ReadAllBytes(Path.Combine(rejected, "pay.bin")));
+        Assert.True(content.SequenceEqual(File.ReadAllBytes(Path.Combine(rejected, "pay.bin"))));
         Assert.Single(harness.SiteText.Split('\n'), line => line.Contains("POST /api/DocumentFile -> 400"));
     }
 
