@@ -44,6 +44,16 @@ public class SetupRuleTests
         var clone = configuration.ServiceCredentials.Clone();
         Assert.Equal(ServiceCredentialsType.UserAccount, clone.CredentialsType);
         Assert.Null(clone.Password);
+
+        // Emptied and then given a new child, the holder follows the new child alone.
+        var oldCredentials = configuration.ServiceCredentials;
+        configuration.ServiceCredentials = null;
+        configuration.ServiceCredentials = new ServiceCredentials(ServiceCredentialsType.LocalSystemAccount);
+        configuration.ResetDirtyStatus();
+        oldCredentials.UserName = "old";
+        Assert.False(configuration.IsDirty);
+        configuration.ServiceCredentials.CredentialsType = ServiceCredentialsType.UserAccount;
+        Assert.True(configuration.HasErrors);
     }
 
     [Fact]

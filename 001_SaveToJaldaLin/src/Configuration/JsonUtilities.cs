@@ -3,6 +3,7 @@ using SaveToJaldaLin.Configuration.PersistenceElements;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 
 namespace SaveToJaldaLin.Configuration
@@ -182,7 +183,9 @@ namespace SaveToJaldaLin.Configuration
         {
             var nodes = root?.SelectNodes(xPathToNode);
             if (nodes == null) return;
-            foreach (XmlNode node in nodes)
+            // The matches are copied first, because the node list is read lazily and its walk
+            // would end once the current node is detached.
+            foreach (XmlNode node in nodes.Cast<XmlNode>().ToList())
             {
                 // Elements without a parent or document are skipped, because the replacement must
                 // be inserted beside the original.
@@ -241,7 +244,8 @@ namespace SaveToJaldaLin.Configuration
         {
             var nodes = root?.SelectNodes(xPathToNode);
             if (nodes == null) return;
-            foreach (XmlNode node in nodes)
+            // Copied first for the same reason as in RenameNodes.
+            foreach (XmlNode node in nodes.Cast<XmlNode>().ToList())
             {
                 // Nodes with no parent are left where they are.
                 node.ParentNode?.RemoveChild(node);

@@ -93,8 +93,11 @@ namespace SaveToJaldaLin.Controllers
             var originalTask = _managerCommandExecutionTask;
 
             // The returned task completes only after confirmation, execution and completion have
-            // all run, so awaiting it covers the whole life cycle.
-            await ExecuteCommand( originalTask, command, commandParameter );
+            // all run, so awaiting it covers the whole life cycle. It becomes the task that the
+            // next queued command waits on.
+            var commandExecutionTask = ExecuteCommand( originalTask, command, commandParameter );
+            _managerCommandExecutionTask = commandExecutionTask;
+            await commandExecutionTask;
         }
 
         /// <summary>

@@ -34,8 +34,8 @@ namespace SaveToJaldaLin.Validations
 
             var conditionalPropValue = conditionalPropInfo.GetValue(validationContext.ObjectInstance);
 
-            // propValue must not be null, or this Equals call throws.
-            if (!_propValue.Equals(conditionalPropValue))
+            // The static Equals also compares a null propValue.
+            if (!Equals(_propValue, conditionalPropValue))
             {
                 return new SupressValidationResult();
             }

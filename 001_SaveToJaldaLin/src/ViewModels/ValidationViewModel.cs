@@ -155,14 +155,14 @@ namespace SaveToJaldaLin.ViewModels
         {
             var changed = base.OnPropertyChanging(propertyName, oldValue, newValue);
 
+            if (changed && oldValue is ValidationViewModel oldPropValidation)
+            {
+                _validationChildren.Remove(propertyName);
+                oldPropValidation.PropertyChanged -= ValidationChildChangedProperty;
+            }
+
             if (changed && newValue is ValidationViewModel newPropValidation)
             {
-                if (oldValue is ValidationViewModel oldPropValidation)
-                {
-                    _validationChildren.Remove(propertyName);
-                    oldPropValidation.PropertyChanged -= ValidationChildChangedProperty;
-                }
-
                 newPropValidation.PropertyChanged += ValidationChildChangedProperty;
                 _validationChildren.Add(propertyName, newPropValidation);
 
