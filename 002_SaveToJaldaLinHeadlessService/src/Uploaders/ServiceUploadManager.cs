@@ -162,6 +162,9 @@ namespace SaveToJaldaLin.Headless.Service.Uploaders
 
           SiteUploaderInfo siteUploaderInfo = activeSiteUploaders[finishedSiteUploader];
           activeSiteUploaders.Remove(finishedSiteUploader);
+          // The finished uploader's linked source is released, so revives don't pile up
+          // registrations on the service token.
+          siteUploaderInfo.UploadCancellationTokenSource.Dispose();
 
           // Both a clean finish and an unexpected failure lead to a restart after this delay; only
           // a block by the archive stops it for good.
