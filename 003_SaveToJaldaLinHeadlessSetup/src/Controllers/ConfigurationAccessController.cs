@@ -37,9 +37,7 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
       Requires.NotNull(commandManager, nameof(commandManager));
       Requires.NotNull(log, nameof(log));
       Requires.NotNull(webServiceCredentialsValidator, nameof(webServiceCredentialsValidator));
-      // The name reported here is webServiceCredentialsValidator even though the value checked is
-      // webServiceDocumentStateProvider.
-      Requires.NotNull(webServiceDocumentStateProvider, $"{nameof(webServiceCredentialsValidator)}");
+      Requires.NotNull(webServiceDocumentStateProvider, nameof(webServiceDocumentStateProvider));
 
       _webServiceCredentialsValidator = webServiceCredentialsValidator;
       _webServiceDocumentStateProvider = webServiceDocumentStateProvider;
@@ -173,7 +171,10 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
         }
         else
         {
-          endpointCredentials.FirstComponentSiteUrl = "https://";
+          // The parts of the format before and after the placeholder frame the client id.
+          var placeholderIndex = _configurationPersistence.JaldaLinWebRootUrlFormat.IndexOf(webUrlFormatElementToken, StringComparison.Ordinal);
+          endpointCredentials.FirstComponentSiteUrl = _configurationPersistence.JaldaLinWebRootUrlFormat.Substring(0, placeholderIndex);
+          endpointCredentials.LastComponentSiteUrl = _configurationPersistence.JaldaLinWebRootUrlFormat.Substring(placeholderIndex + webUrlFormatElementToken.Length);
           endpointCredentials.FullDisplaySiteUrl = endpointCredentials.FirstComponentSiteUrl + siteConfiguration?.ClientId;
         }
 
@@ -266,7 +267,7 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
 
         // All folders across all sites except the one being edited take part in the conflict
         // checks, so a folder may keep its own paths. Paths are compared lowercased and trimmed.
-        Folder[] availableFolders = GetAllSiteConfigurations().SelectMany(siteConfig => siteConfig.UploadFolders).Where(uploadConfig => uploadConfig != targetUploadFolder).ToArray();
+        Folder[] availableFolders = GetAllSiteConfigurations().SelectMany(siteConfig => siteConfig.UploadFolders ?? new List<Folder>()).Where(uploadConfig => uploadConfig != targetUploadFolder).ToArray();
         var otherUploadFoldersAsSourceOnly = availableFolders.Where(folderConfig => folderConfig.SourceFolder != null).Select(folderConfig => folderConfig.SourceFolder.ToLowerInvariant().Trim()).ToList();
         var otherUploadFoldersAsBackupOnly = availableFolders.Where(folderConfig => folderConfig.BackupFolder != null).Select(folderConfig => folderConfig.BackupFolder.ToLowerInvariant().Trim()).ToList();
         var otherUploadFoldersAsRejectedOnly = availableFolders.Where(folderConfig => folderConfig.RejectedFolder != null).Select(folderConfig => folderConfig.RejectedFolder.ToLowerInvariant().Trim()).ToList();
@@ -388,34 +389,30 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
       // the next one; only its own caller sees that failure. Every public operation goes through
       // these helpers, so configuration reads and writes run one after another on the thread pool,
       // in call order.
-      await Task.WhenAny(_previousConfigurationTask);
-      // The field is replaced before awaiting, so a call arriving meanwhile waits for this action
-      // rather than the one before it. This ordering holds only if calls come from a single
-      // thread, such as the UI thread.
-      _previousConfigurationTask = Task.Run(action, cancellationToken ?? CancellationToken.None);
+      // The field is replaced before anything is awaited, so a call arriving meanwhile waits for
+      // this action rather than the one before it. This ordering holds only if calls come from a
+      // single thread, such as the UI thread.
+      _previousConfigurationTask = Task.WhenAny(_previousConfigurationTask).ContinueWith(previous => Task.Run(action, cancellationToken ?? CancellationToken.None), TaskScheduler.Default).Unwrap();
       await _previousConfigurationTask;
     }
 
     private async Task WaitForPreviousActionAndExecuteOnThreadPool(Action action, CancellationToken? cancellationToken = null)
     {
-      await Task.WhenAny(_previousConfigurationTask);
-      _previousConfigurationTask = Task.Run(action, cancellationToken ?? CancellationToken.None);
+      _previousConfigurationTask = Task.WhenAny(_previousConfigurationTask).ContinueWith(previous => Task.Run(action, cancellationToken ?? CancellationToken.None), TaskScheduler.Default).Unwrap();
       await _previousConfigurationTask;
     }
 
     private async Task<TResult> WaitForPreviousActionAndExecuteOnThreadPool<TResult>(Func<Task<TResult>> action, CancellationToken? cancellationToken = null)
     {
-      await Task.WhenAny(_previousConfigurationTask);
-      _previousConfigurationTask = Task.Run(action, cancellationToken ?? CancellationToken.None);
+      _previousConfigurationTask = Task.WhenAny(_previousConfigurationTask).ContinueWith(previous => Task.Run(action, cancellationToken ?? CancellationToken.None), TaskScheduler.Default).Unwrap();
       // The cast is valid because the field was just assigned from Task.Run with a
-      // Func<Task<TResult>>, which returns a Task<TResult>.
+      // Func<Task<TResult>>, which returns a Task<TResult>, unwrapped.
       return await (Task<TResult>) _previousConfigurationTask;
     }
 
     private async Task<TResult> WaitForPreviousActionAndExecuteOnThreadPool<TResult>(Func<TResult> action, CancellationToken? cancellationToken = null)
     {
-      await Task.WhenAny(_previousConfigurationTask);
-      _previousConfigurationTask = Task.Run(action, cancellationToken ?? CancellationToken.None);
+      _previousConfigurationTask = Task.WhenAny(_previousConfigurationTask).ContinueWith(previous => Task.Run(action, cancellationToken ?? CancellationToken.None), TaskScheduler.Default).Unwrap();
       return await (Task<TResult>) _previousConfigurationTask;
     }
   }

@@ -160,8 +160,9 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
                 {
                     ServerEndpointCredentialsViewModel.SuppressValidations();
                     // Leaving edit mode reloads the whole site list, which replaces the selected
-                    // item; the name captured above keeps the same site selected.
-                    await _siteManagementController.CancelEditModeAndRefreshAsync(configurationName);
+                    // item. The reloaded name keeps the same site selected after a cancel; the name
+                    // captured above is used when the reload found no site under the old name.
+                    await _siteManagementController.CancelEditModeAndRefreshAsync(ServerEndpointCredentialsViewModel.ConfigurationName ?? configurationName);
                 }
             }
         }

@@ -226,7 +226,8 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
                     if (!username.Contains("/") && !username.Contains(@"\"))
                         username = @".\" + username;
 
-                    parameters = new[] { "-username:" + username, "-password:" + serviceConfiguration.ServiceCredentials.Password.ToUnsecuredString() };
+                    // Quoted, so a name or password holding a space stays one value.
+                    parameters = new[] { "-username:\"" + username + "\"", "-password:\"" + serviceConfiguration.ServiceCredentials.Password.ToUnsecuredString() + "\"" };
                     break;
                 default:
                     throw new NotSupportedException($"Credential type {serviceConfiguration.ServiceCredentials.CredentialsType} is not supported");
@@ -331,6 +332,7 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
             ServiceManagementViewModel.State = serviceState;
             StartServiceCommand.RefreshState();
             StopServiceCommand.RefreshState();
+            UninstallServiceCommand.RefreshState();
             ShowServiceConfigurationCommand.RefreshState();
         }
 
@@ -410,6 +412,10 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
 
                         using (process)
                         {
+                            // Both outputs are read while the child runs, so a full pipe can't
+                            // block it.
+                            var outputReading = process.StandardOutput.ReadToEndAsync();
+                            var errorOutputReading = process.StandardError.ReadToEndAsync();
                             // Polls every 500 ms instead of waiting for exit, so cancellation is
                             // noticed while the child process is still running.
                             while (!process.HasExited && !cancellationToken.IsCancellationRequested)
@@ -417,8 +423,8 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
 
                             if (process.HasExited)
                             {
-                                var output = process.StandardOutput.ReadToEnd();
-                                var errorOutput = process.StandardError.ReadToEnd();
+                                var output = outputReading.Result;
+                                var errorOutput = errorOutputReading.Result;
 
                                 // Failure means a non-zero exit code or output containing "Error"
                                 // or "Exception", case-sensitive. Standard error is logged instead

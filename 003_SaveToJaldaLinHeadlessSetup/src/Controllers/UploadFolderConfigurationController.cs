@@ -155,15 +155,14 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
         }
 
         /// <summary>
-        /// Marks the UI not ready, then starts a refresh without awaiting it; the selector is
-        /// expected to set the flag back once its refresh completes.
+        /// Marks the UI not ready, then returns the refresh, so the command sees it fail; the
+        /// selector sets the flag back once its refresh completes.
         /// </summary>
         private Task CancelEditModeAsync()
         {
             _folderSelectorController.UploadFolderManagementViewModel.IsUiReady = false;
             SetupState(false);
-            _folderSelectorController.RefreshViewModelFromConfigurationAsync();
-            return Task.FromResult(0);
+            return _folderSelectorController.RefreshViewModelFromConfigurationAsync();
         }
 
         private async Task SaveChangesAsync()

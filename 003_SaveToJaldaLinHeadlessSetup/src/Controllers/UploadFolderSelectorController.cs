@@ -108,7 +108,6 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
                 // The site has to be checked with its stored credentials before its folders are
                 // read; an invalid site throws and leaves the list empty.
                 bool siteValid = await _configuration.UpdateAvailableDocumentStates(creds, _currentSite.Name);
-                UploadFolderManagementViewModel.IsUiReady = siteValid;
 
                 //If our site is not valid, fail
                 if (!siteValid)
@@ -117,8 +116,12 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
                 }
 
                 var uploadFolders = await _configuration.GetUploadFoldersAsync(_currentSite);
+                // Cleared again, so a refresh that overlapped this one leaves no folders twice.
+                UploadFolderManagementViewModel.UploadFolders.Clear();
                 foreach (var folder in uploadFolders)
                     UploadFolderManagementViewModel.UploadFolders.Add(folder);
+                // Ready, and so open to adding, only once the real folders are listed.
+                UploadFolderManagementViewModel.IsUiReady = siteValid;
             }
 
             // Only the final entry is flagged; after the loop an empty list leaves nothing

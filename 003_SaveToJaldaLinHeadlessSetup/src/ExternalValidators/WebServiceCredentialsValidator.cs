@@ -117,6 +117,9 @@ namespace SaveToJaldaLin.Headless.Setup.ExternalValidators {
 						// Errors from the checks above pass through unchanged so their own
 						// messages reach the user.
 						throw;
+					} catch(OperationCanceledException) {
+						// A cancelled command stays a cancellation.
+						throw;
 					} catch(Exception uploadEx) {
 						// Any other failure is shown against the ClientId field, since a wrong
 						// client identifier gives an unreachable URL.
