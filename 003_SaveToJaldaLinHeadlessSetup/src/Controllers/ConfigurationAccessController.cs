@@ -172,9 +172,9 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
         else
         {
           // The parts of the format before and after the placeholder frame the client id.
-          var placeholderIndex = _configurationPersistence.JaldaLinWebRootUrlFormat.IndexOf(webUrlFormatElementToken, StringComparison.Ordinal);
-          endpointCredentials.FirstComponentSiteUrl = _configurationPersistence.JaldaLinWebRootUrlFormat.Substring(0, placeholderIndex);
-          endpointCredentials.LastComponentSiteUrl = _configurationPersistence.JaldaLinWebRootUrlFormat.Substring(placeholderIndex + webUrlFormatElementToken.Length);
+          var webUrlFormatComponents = _configurationPersistence.JaldaLinWebRootUrlFormat.Split(new[] { webUrlFormatElementToken }, 2, StringSplitOptions.None);
+          endpointCredentials.FirstComponentSiteUrl = webUrlFormatComponents[0];
+          endpointCredentials.LastComponentSiteUrl = webUrlFormatComponents[1];
           endpointCredentials.FullDisplaySiteUrl = endpointCredentials.FirstComponentSiteUrl + siteConfiguration?.ClientId;
         }
 
