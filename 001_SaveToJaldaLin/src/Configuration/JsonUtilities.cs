@@ -29,7 +29,7 @@ namespace SaveToJaldaLin.Configuration
 
         private const string XPathForAllUploadFoldersNode = "//UploadFolders";
 
-        private const string XPathForSitesNode = "/configuration/Settings";
+        private const string XPathForSettingsNode = "/configuration/Settings";
 
         private const string XPathSubQueryForSiteNode = "./Sites";
 
@@ -127,7 +127,7 @@ namespace SaveToJaldaLin.Configuration
             RemoveUnusedNodes(rootNode, XPathForAllUploadFoldersNode);
 
             // The same flattening moves each Site from the Sites wrapper into Settings.
-            MoveNodesUpOneLevel(rootNode, XPathForSitesNode, XPathSubQueryForSiteNode);
+            MoveNodesUpOneLevel(rootNode, XPathForSettingsNode, XPathSubQueryForSiteNode);
             RemoveUnusedNodes(rootNode, XPathForAllSiteNode);
 
             // The moved Folder and Site elements are renamed to the list names that the Settings
@@ -135,11 +135,10 @@ namespace SaveToJaldaLin.Configuration
             RenameNodes(rootNode, XPathToNewFolderNode, UploadFolderNodeName);
             RenameNodes(rootNode, XPathToNewSiteNode, SiteNodeName);
 
-            //Persist changes
-            File.WriteAllText(jsonConfigFilePath + ".xml", rootNode.OuterXml);
-
             // The transformed XML is also written next to the JSON file with an extra ".xml"
             // extension, as a record of the conversion.
+            File.WriteAllText(jsonConfigFilePath + ".xml", rootNode.OuterXml);
+
             return SaveSettingsObject(rootNode.SelectSingleNode(XPathForJsonRoot), jsonConfigFilePath);
         }
 

@@ -14,9 +14,7 @@ public static class LogFacility
     public static void Configure(Level logLevel)
     {
         var configurationRootPath = ConfigurationStore.GetConfigurationRootPath();
-        var logConfigPath = Path.Combine(configurationRootPath, 
-            string.Format(ConfigurationStore.GetProductName(true) + ".log.config")
-        );
+        var logConfigPath = Path.Combine(configurationRootPath, ConfigurationStore.GetProductName(true) + ".log.config");
 
         var logFolderPath = Path.Combine(configurationRootPath, LogFolderName);
         var logFilePath = Path.Combine(logFolderPath, ConfigurationStore.GetExecutableNameWithoutExtension() + ".log");

@@ -22,7 +22,7 @@ namespace SaveToJaldaLin.Ioc
     /// </summary>
     public class ResourceResolverControl<T> : ResourceResolverControl where T: class
     {
-        private UnitOfWorkScope _activeScopeScope;
+        private UnitOfWorkScope _activeScope;
 
         public ResourceResolverControl()
         {
@@ -45,21 +45,21 @@ namespace SaveToJaldaLin.Ioc
 
         private void OnLoaded(object sender, EventArgs e)
         {
-            AttemptAttachToUnitWork();
+            AttemptAttachToUnitOfWork();
         }
             
 
-        private void AttemptAttachToUnitWork()
+        private void AttemptAttachToUnitOfWork()
         {
             var parentUnitOfWorkScope = this.FindAncestor<UnitOfWorkScope>();
 
             // Re-attaches when the ancestor scope differs or nothing is resolved yet, so a reload
             // under the same scope does not resolve twice.
-            if (parentUnitOfWorkScope != _activeScopeScope || ResolvedInstance == null)
+            if (parentUnitOfWorkScope != _activeScope || ResolvedInstance == null)
             {
-                if (_activeScopeScope != null)
+                if (_activeScope != null)
                 {
-                    _activeScopeScope.UnitOfWorkChanged -= UnitOfWorkChanged;
+                    _activeScope.UnitOfWorkChanged -= UnitOfWorkChanged;
                 }
 
                 if (parentUnitOfWorkScope != null)
@@ -67,8 +67,8 @@ namespace SaveToJaldaLin.Ioc
                     parentUnitOfWorkScope.UnitOfWorkChanged += UnitOfWorkChanged;
                 }
 
-                _activeScopeScope = parentUnitOfWorkScope;
-                PerformResolve(_activeScopeScope?.UnitOfWork);
+                _activeScope = parentUnitOfWorkScope;
+                PerformResolve(_activeScope?.UnitOfWork);
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Xaml.Schema;
 using JaldaLin.Application.Ioc;
 using JaldaLin.Ioc;
 using JaldaLin.Validations;

@@ -26,12 +26,9 @@ namespace SaveToJaldaLin.Configuration.PersistenceElements
             this.BaseAdd(newSiteConfiguration);
         }
 
-        /// <summary>
-        /// The argument is matched against the site Name key, whatever the parameter is called.
-        /// </summary>
-        public void RemoveByKey(string clientId)
+        public void RemoveByKey(string siteName)
         {
-            this.BaseRemove(clientId);
+            this.BaseRemove(siteName);
         }
 
         public void Clear()

@@ -33,9 +33,9 @@ namespace SaveToJaldaLin.Configuration.PersistenceElements
             this.BaseRemove(path);
         }
 
-        public void Add(UploadFolderConfigurationElement newSiteConfiguration)
+        public void Add(UploadFolderConfigurationElement newUploadFolderConfiguration)
         {
-            this.BaseAdd(newSiteConfiguration);
+            this.BaseAdd(newUploadFolderConfiguration);
         }
 
         public void Clear()
