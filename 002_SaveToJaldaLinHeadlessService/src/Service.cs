@@ -49,8 +49,8 @@ namespace SaveToJaldaLin.Headless.Service
         hostConfig.Service<Service>(serviceConfig =>
         {
           serviceConfig.ConstructUsing(() => new Service());
-          serviceConfig.WhenStarted((scanService, hostControl) => scanService.Start(hostControl));
-          serviceConfig.WhenStopped((scanService, hostControl) => scanService.Stop());
+          serviceConfig.WhenStarted((service, hostControl) => service.Start(hostControl));
+          serviceConfig.WhenStopped((service, hostControl) => service.Stop());
         });
 
         hostConfig.EnableServiceRecovery(serviceRecoveryConfig =>
@@ -108,9 +108,8 @@ namespace SaveToJaldaLin.Headless.Service
 
         var mainAppContainer = new AutofacApplicationComponentContainer();
         _mainAppContainer = mainAppContainer;
-        IComponentContainer serviceRegistrations = mainAppContainer;
 
-        SetupBindings(serviceRegistrations);
+        SetupBindings(mainAppContainer);
         var mainScope = mainAppContainer.Build();
         // Set before resolving the manager, because every site uploader creates its unit of work
         // from this scope.

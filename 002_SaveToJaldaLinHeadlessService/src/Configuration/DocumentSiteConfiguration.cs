@@ -32,7 +32,7 @@ namespace SaveToJaldaLin.Headless.Service.Configuration
       SourceConfigurations = siteConfiguration.UploadFolders.Select(uploadFolderConfiguration => new DocumentSiteSourceConfiguration(uploadFolderConfiguration)).ToArray();
       // The URL format is filled in with the site's client id using invariant culture, and the
       // stored secret is decrypted before building the client configuration.
-      WebApiClientConfiguration = Uploader.Configuration.WebApiClientConfigurationFactory.Create(string.Format(CultureInfo.InvariantCulture, _serviceConfiguration.JaldaLinWebServicesUrlFormat, siteConfiguration.ClientId), siteConfiguration.Token, _serviceConfiguration.ConfigurationProvider.Decrypt(siteConfiguration.EncryptedSecret));
+      WebApiClientConfiguration = WebApiClientConfigurationFactory.Create(string.Format(CultureInfo.InvariantCulture, _serviceConfiguration.JaldaLinWebServicesUrlFormat, siteConfiguration.ClientId), siteConfiguration.Token, _serviceConfiguration.ConfigurationProvider.Decrypt(siteConfiguration.EncryptedSecret));
 
       _initialized = true;
     }

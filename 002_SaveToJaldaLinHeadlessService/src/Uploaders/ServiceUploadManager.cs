@@ -49,13 +49,13 @@ namespace SaveToJaldaLin.Headless.Service.Uploaders
     {
       _optionalLog?.LogInformation("Validating configuration");
 
-      string[] sourceFolders = _configuration.SiteConfigurations.SelectMany<Site, string>(
+      string[] sourceFolders = _configuration.SiteConfigurations.SelectMany(
         siteConfiguration => siteConfiguration.UploadFolders.Select(uploadFolderConfiguration => uploadFolderConfiguration.SourceFolder?.Trim()?.ToLowerInvariant())).ToArray();
 
-      string[] rejectedFolders = _configuration.SiteConfigurations.SelectMany<Site, string>(
+      string[] rejectedFolders = _configuration.SiteConfigurations.SelectMany(
         siteConfiguration => siteConfiguration.UploadFolders.Select(uploadFolderConfiguration => uploadFolderConfiguration.RejectedFolder?.Trim()?.ToLowerInvariant())).Where(rejectedFolder => !string.IsNullOrEmpty(rejectedFolder)).ToArray();
 
-      string[] backupFolders = _configuration.SiteConfigurations.SelectMany<Site, string>(
+      string[] backupFolders = _configuration.SiteConfigurations.SelectMany(
         siteConfiguration => siteConfiguration.UploadFolders.Select(uploadFolderConfiguration => uploadFolderConfiguration.BackupFolder?.Trim()?.ToLowerInvariant())).Where(backupFolder => !string.IsNullOrEmpty(backupFolder)).ToArray();
 
       if (sourceFolders.Any(folder => string.IsNullOrEmpty(folder)))
@@ -207,13 +207,12 @@ namespace SaveToJaldaLin.Headless.Service.Uploaders
 
     private SiteUploaderInfo PrepareSiteUploader(Site site, CancellationToken serviceStoppingCancellationToken, TimeSpan? activationDelay = null)
     {
-      var monitoringSiteUploaderCancellationToken = serviceStoppingCancellationToken;
       // The linked source lets a single site's uploads be cancelled apart from the service token,
       // which it also follows.
-      var siteUploaderCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(monitoringSiteUploaderCancellationToken);
+      var siteUploaderCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(serviceStoppingCancellationToken);
       CancellationToken uploadCancellationToken = siteUploaderCancellationTokenSource.Token;
-      Task siteUploader = UploadSiteDocumentsAsync(site, monitoringSiteUploaderCancellationToken, uploadCancellationToken, activationDelay);
-      return new SiteUploaderInfo {Site = site, MonitoringCancellationToken = monitoringSiteUploaderCancellationToken, Task = siteUploader, UploadCancellationTokenSource = siteUploaderCancellationTokenSource};
+      Task siteUploader = UploadSiteDocumentsAsync(site, serviceStoppingCancellationToken, uploadCancellationToken, activationDelay);
+      return new SiteUploaderInfo {Site = site, MonitoringCancellationToken = serviceStoppingCancellationToken, Task = siteUploader, UploadCancellationTokenSource = siteUploaderCancellationTokenSource};
     }
 
     private async Task UploadSiteDocumentsAsync(Site site, CancellationToken monitoringCancellationToken, CancellationToken uploadCancellationToken, TimeSpan? activationDelay = null)

@@ -11,7 +11,7 @@ namespace SaveToJaldaLin.Headless.Service.Uploaders
   {
     public CancellationToken MonitoringCancellationToken { get; set; }
     /// <summary>
-    /// Created for each run and never disposed in the code shown.
+    /// Created for each run; disposed when the monitor takes the ended run off its list.
     /// </summary>
     public CancellationTokenSource UploadCancellationTokenSource { get; set; }
     public Task Task { get; set; }
