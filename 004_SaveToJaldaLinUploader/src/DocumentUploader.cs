@@ -86,10 +86,9 @@ namespace SaveToJaldaLin.Uploader
         }
 
         /// <summary>
-        /// Despite its name this method is synchronous; the stream is disposed before deleting
-        /// because an open handle would block the delete.
+        /// The stream is disposed before deleting because an open handle would block the delete.
         /// </summary>
-        private void DeleteFileAndCloseStreamAsync(FileStream originalFileStream)
+        private void DeleteFileAndCloseStream(FileStream originalFileStream)
         {
             // Setting the length to zero is required - otherwise, the file may not be deleted properly
             originalFileStream.SetLength(0);
@@ -134,7 +133,7 @@ namespace SaveToJaldaLin.Uploader
             {
                 // Runs even when the copy fails, so the source file is always removed and the data
                 // may be lost if the copy did not complete.
-                DeleteFileAndCloseStreamAsync(originalFileStream);
+                DeleteFileAndCloseStream(originalFileStream);
             }
         }
     }

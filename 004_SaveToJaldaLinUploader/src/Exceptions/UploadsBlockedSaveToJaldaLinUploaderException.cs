@@ -27,7 +27,7 @@ public class UploadsBlockedSaveToJaldaLinUploaderException : SaveToJaldaLinUploa
     }
 
     /// <summary>
-    /// Nullable, yet every constructor shown assigns it, so it is never null here.
+    /// Nullable, yet every constructor assigns it, so it is never null.
     /// </summary>
     public TimeSpan? RetryDelay { get; }
 }

@@ -43,14 +43,13 @@ public static class OperationResultExtensions
 
     public static string ToLogMessage(this Error error)
     {
-        var rrr = string.Format("{0}:{1} - {2}", error.GetType(), error.Message, error.Details);
-        var r = rrr;
+        var logMessage = string.Format("{0}:{1} - {2}", error.GetType(), error.Message, error.Details);
         // Validation errors also list their rule messages, comma-separated inside parentheses.
         if (error is ValidationError validationError)
         {
-            r = rrr + " (" + string.Join(",", validationError.ValidationRules.Select(validationRule => validationRule.Message)) + ")";
+            logMessage += " (" + string.Join(",", validationError.ValidationRules.Select(validationRule => validationRule.Message)) + ")";
         }
 
-        return r;
+        return logMessage;
     }
 }
