@@ -61,8 +61,8 @@ namespace SaveToJaldaLin.Headless.Setup.Configuration
                      ExternalConfigurationSetup = true
                 }));
 
-          // The settings object is created once and shared as this exact instance.
-          ioc.BindToInstance(persistentConfiguration);
+            // The settings object is created once and shared as this exact instance.
+            ioc.BindToInstance(persistentConfiguration);
             // Every resolved ILogger uses the fixed category name "Save2JaldalinSetup", whatever
             // type requests it.
             ioc.BindToFactory<ILogger>(

@@ -58,7 +58,7 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
             
             EditConfigurationCommand = commandManagerController.CreateCommand("EditConfigurationCommand")
                                                                .WithDynamicAvailability(() => !_isNew && !_isInEditMode)
-                                                               .WithCallback(SwitchInEditModeAsync);
+                                                               .WithCallback(SwitchToEditModeAsync);
             RemoveFolderConfigurationCommand = commandManagerController.CreateCommand("RemoveFolderConfigurationCommand")
                                                                        .WithDynamicAvailability(() => !_isNew)
                                                                        .SetUserMessage("Removing folder configuration...")
@@ -115,7 +115,7 @@ namespace SaveToJaldaLin.Headless.Setup.Controllers
         /// The state is reset first, and a destination is then guessed only when the stored one is
         /// empty, so the guess shows up as a change.
         /// </summary>
-        private Task SwitchInEditModeAsync()
+        private Task SwitchToEditModeAsync()
         {
             SetupState(true);
             _boundFolder.DocumentStateId = GetProbableDocumentStateBasedOnHints(_boundFolder);

@@ -120,11 +120,11 @@ namespace SaveToJaldaLin.Headless.Setup.ExternalValidators {
 					} catch(OperationCanceledException) {
 						// A cancelled command stays a cancellation.
 						throw;
-					} catch(Exception uploadEx) {
+					} catch(Exception ex) {
 						// Any other failure is shown against the ClientId field, since a wrong
 						// client identifier gives an unreachable URL.
 						throw new SaveToJaldaLinFieldValidationException(
-							uploadEx,
+							ex,
 							"Unable to contact the site",
 							memberName: nameof(ServerEndpointCredentialsViewModel.ClientId)
 						);

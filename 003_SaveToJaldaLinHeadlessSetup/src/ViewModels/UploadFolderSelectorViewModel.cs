@@ -16,7 +16,7 @@ namespace SaveToJaldaLin.Headless.Setup.ViewModels {
 		/// <summary>
 		/// Holds the id; the display name is looked up from AvailableUploadDestinations on demand.
 		/// </summary>
-		private string _uploadDocumentStateId;
+		private string _documentStateId;
 		private string _sourceFolder;
 		private bool _isLast;
 		private string _backupFolder;
@@ -43,9 +43,9 @@ namespace SaveToJaldaLin.Headless.Setup.ViewModels {
 				// destination matches the id, ignoring case.
 				return
 					AvailableUploadDestinations.FirstOrDefault(x =>
-						x.DocumentStateId.Equals(_uploadDocumentStateId, StringComparison.OrdinalIgnoreCase)
+						x.DocumentStateId.Equals(_documentStateId, StringComparison.OrdinalIgnoreCase)
 					)?.DocumentStateDisplayName
-					?? System.String.Empty;
+					?? string.Empty;
 			}
 		}
 
@@ -55,8 +55,8 @@ namespace SaveToJaldaLin.Headless.Setup.ViewModels {
 		/// </summary>
 		[Required(ErrorMessage = "The document state is required")]
 		public string DocumentStateId {
-			get => _uploadDocumentStateId;
-			set => SetProperty(ref _uploadDocumentStateId, value);
+			get => _documentStateId;
+			set => SetProperty(ref _documentStateId, value);
 		}
 
 		public LegacyUploadFolderTargetType DocumentStateHint {

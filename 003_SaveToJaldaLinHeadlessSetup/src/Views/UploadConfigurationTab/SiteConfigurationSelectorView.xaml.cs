@@ -9,7 +9,7 @@ namespace SaveToJaldaLin.Headless.Setup.Views.UploadConfigurationTab
     {
         public SiteConfigurationSelectorView()
         {
-            // InitializeComponent assigns the Problem field, which stays null until this call
+            // InitializeComponent assigns the SitesForm field, which stays null until this call
             // returns.
             this.InitializeComponent();
         }

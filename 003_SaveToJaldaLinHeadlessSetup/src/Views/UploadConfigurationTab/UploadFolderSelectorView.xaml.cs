@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace SaveToJaldaLin.Headless.Setup.Views.UploadConfigurationTab
 {
     /// <summary>
-    /// Interaction logic for UploadFolderListView.xaml
+    /// Interaction logic for UploadFolderSelectorView.xaml
     /// </summary>
     public partial class UploadFolderSelectorView : UserControl
     {
